@@ -64,23 +64,25 @@ namespace XMLtoClass
                 {
                     if (sType.QualifiedName.Name == elementName)
                     {
-                        XmlTypeMapping xmlMapping = schemaImporter.ImportTypeMapping(sType.QualifiedName);
+                        XmlTypeMapping xmlMapping = schemaImporter.ImportSchemaType(sType.QualifiedName);
                         codeExporter.ExportTypeMapping(xmlMapping);
                     }
                     // In chooseElement mode, a match can also be a child of a type's base complex
-                    // type. The cast to XmlSchemaSequence throws when that particle is a choice or
-                    // an all, and the cast to XmlSchemaElement throws on any non-element item.
+                    // type, in a sequence, a choice or an all; items that are not elements are
+                    // passed over.
                     if (sType.BaseXmlSchemaType is XmlSchemaComplexType)
                     {
                         XmlSchemaComplexType complex = ((XmlSchemaComplexType)sType.BaseXmlSchemaType);
-                        if (complex.Particle != null)
-                            foreach (object item in ((XmlSchemaSequence)complex.Particle).Items)
+                        if (complex.Particle is XmlSchemaGroupBase)
+                            foreach (var item in ((XmlSchemaGroupBase)complex.Particle).Items.OfType<XmlSchemaElement>())
                             {
                                 if (((XmlSchemaElement)item).QualifiedName.Name == elementName)
                                 {
                                     // The child element is wrapped in its own schema and added to
                                     // the set, so the importer can resolve it as a top-level
-                                    // element by its qualified name.
+                                    // element by its qualified name; a top-level element may not
+                                    // carry minOccurs or maxOccurs.
+                                    item.MinOccursString = item.MaxOccursString = null;
                                     XmlSchema tempSchema = new XmlSchema();
                                     tempSchema.Items.Add((XmlSchemaElement)item);
                                     schemas.Add(tempSchema);
@@ -110,11 +112,12 @@ namespace XMLtoClass
                     if (element.ElementSchemaType is XmlSchemaComplexType)
                     {
                         XmlSchemaComplexType complex = ((XmlSchemaComplexType)element.ElementSchemaType);
-                        if (complex.Particle != null)
-                            foreach (object item in ((XmlSchemaSequence)complex.Particle).Items)
+                        if (complex.Particle is XmlSchemaGroupBase)
+                            foreach (var item in ((XmlSchemaGroupBase)complex.Particle).Items.OfType<XmlSchemaElement>())
                             {
                                 if (((XmlSchemaElement)item).QualifiedName.Name == elementName)
                                 {
+                                    item.MinOccursString = item.MaxOccursString = null;
                                     XmlSchema tempSchema = new XmlSchema();
                                     tempSchema.Items.Add((XmlSchemaElement)item);
                                     schemas.Add(tempSchema);
@@ -187,9 +190,7 @@ namespace XMLtoClass
                     }
                 }
 
-                // This runs even when codeType is null. The cast and the Members access then throw
-                // on a complex type that was not exported, for example when chooseElement is set.
-                if (sType is XmlSchemaComplexType)
+                if (codeType != null && sType is XmlSchemaComplexType)
                 {
                     foreach (var att in ((XmlSchemaComplexType)sType).Attributes)
                     {
@@ -291,6 +292,8 @@ namespace XMLtoClass
                         if (codeTypeMember is CodeMemberField)
                         {
                             var fi = (CodeMemberField)codeTypeMember;
+                            // Array fields get a "new" only below, once they are made into lists.
+                            if (fi.Type.ArrayRank == 0)
                             try
                             {
                                 // Type.GetType returns null for names it cannot resolve, such as
@@ -316,9 +319,7 @@ namespace XMLtoClass
                                 {
                                     addImport(ref codeNamespace, typeof(List<object>));
                                     // The element type keeps the array's BaseType, so a field of
-                                    // type Item[] becomes List<Item>. The field is added to
-                                    // foundElements again, so it may get two initialising
-                                    // statements when it was already listed as non-primitive.
+                                    // type Item[] becomes List<Item>.
                                     fi.Type = new CodeTypeReference(typeof(List<object>).Name, new CodeTypeReference(fi.Type.BaseType));
                                     foundElements.Add(fi);
                                     foundElement = true;
