@@ -21,13 +21,14 @@ namespace XMLtoClass
             }
             codeProcessor.languages[options[2]] = true;
             var chooseElement = options.Count > 4;
+            var fileName = Path.GetFileName(options[0]);
             var ns = codeProcessor.Process(options[0], options[1], chooseElement, chooseElement ? options[4] : null);
-            if (!codeProcessor.saveResultToFile(options[3], Path.GetFileName(options[0]), ns))
+            if (!codeProcessor.saveResultToFile(options[3], fileName, ns))
             {
                 Console.WriteLine("The code could not be saved.");
                 return 1;
             }
-            Console.WriteLine("Wrote {0} ({1})", Path.Combine(options[3], Path.ChangeExtension(Path.GetFileName(options[0]), options[2].ToLower())), string.Join(", ", codeProcessor.getLanguages().ToArray()));
+            Console.WriteLine("Wrote {0} ({1})", Path.Combine(options[3], Path.ChangeExtension(fileName, options[2].ToLower())), string.Join(", ", codeProcessor.getLanguages().ToArray()));
             return 0;
         }
     }
