@@ -42,7 +42,7 @@ namespace XMLtoClass
         public static CodeNamespace Process(string xsdFile, string targetNamespace, bool chooseElement, string elementName)
         {
             XmlSchema schema;
-            using (FileStream fs = new FileStream(xsdFile, FileMode.Open))
+            using (FileStream fs = new FileStream(xsdFile, FileMode.Open, FileAccess.Read))
             {
                 schema = XmlSchema.Read(fs, null);
                 // Compiling fills in SchemaTypes, Elements and ElementSchemaType, which the loops
@@ -153,7 +153,7 @@ namespace XMLtoClass
                         // Schema documentation replaces whatever comments the exporter generated
                         // for this type.
                         codeType.Comments.Clear();
-                        foreach (XmlSchemaDocumentation doc in sType.Annotation.Items)
+                        foreach (XmlSchemaDocumentation doc in sType.Annotation.Items.OfType<XmlSchemaDocumentation>())
                         {
                             foreach (XmlNode node in doc.Markup)
                             {
@@ -195,7 +195,7 @@ namespace XMLtoClass
                     foreach (var att in ((XmlSchemaComplexType)sType).Attributes)
                     {
                         var attribute = (XmlSchemaAttribute)att;
-                        if (attribute.Annotation != null)
+                        if (attribute.Annotation != null && attribute.Annotation.Items.OfType<XmlSchemaDocumentation>().Any())
                         {
                             // Property names are matched with hyphens removed, which mirrors how
                             // the exporter names them. Only the first match receives the
@@ -208,7 +208,7 @@ namespace XMLtoClass
                                 comment.DocComment = true;
                                 // Only the first documentation item and its first markup node are
                                 // used.
-                                comment.Text = new StringBuilder().AppendFormat("<summary>{0}</summary>", ((XmlSchemaDocumentation)attribute.Annotation.Items[0]).Markup[0].InnerText.Trim(" \r\n".ToCharArray())).ToString();
+                                comment.Text = new StringBuilder().AppendFormat("<summary>{0}</summary>", attribute.Annotation.Items.OfType<XmlSchemaDocumentation>().First().Markup[0].InnerText.Trim(" \r\n".ToCharArray())).ToString();
                                 times.First().Comments.Add(new CodeCommentStatement(comment));
                             }
                         }
@@ -223,7 +223,7 @@ namespace XMLtoClass
                     if (element.Annotation != null)
                     {
                         codeType.Comments.Clear();
-                        foreach (XmlSchemaDocumentation doc in element.Annotation.Items)
+                        foreach (XmlSchemaDocumentation doc in element.Annotation.Items.OfType<XmlSchemaDocumentation>())
                         {
                             foreach (var node in doc.Markup)
                             {
@@ -239,18 +239,17 @@ namespace XMLtoClass
                                     continue;
                                 }
                                 // At element level, the code looks for xs:annotation nodes whose
-                                // id is summary or remarks. An element that has no id attribute
-                                // makes Attributes["id"] null, and that throws.
+                                // id is summary or remarks.
                                 if (element1.Name == "xs:annotation")
                                 {
-                                    if (element1.Attributes["id"].Value == "summary")
+                                    if (element1.GetAttribute("id") == "summary")
                                     {
                                         var comment = new CodeComment();
                                         comment.DocComment = true;
                                         comment.Text = new StringBuilder().AppendFormat("<summary>{0}</summary>", element1.ChildNodes[0].InnerText).ToString().Trim(Environment.NewLine.ToCharArray()).Trim();
                                         codeType.Comments.Add(new CodeCommentStatement(comment));
                                     }
-                                    if (element1.Attributes["id"].Value == "remarks")
+                                    if (element1.GetAttribute("id") == "remarks")
                                     {
                                         var comment = new CodeComment();
                                         comment.DocComment = true;
@@ -344,25 +343,28 @@ namespace XMLtoClass
                     {
 
                         var CT = from ee in type.Members.Cast<CodeObject>() where ee is CodeConstructor select ee;
-                        // Removes one member from index 0 per constructor found, so this only
-                        // strips constructors when they sit at the front of Members; any other
-                        // member in that slot is removed instead.
-                        for (var i = 0; i < CT.Count(); i++)
-                            type.Members.RemoveAt(0);
+                        // Removes the constructors the exporter made, wherever they sit in Members.
+                        foreach (CodeTypeMember constructor in CT.ToList())
+                            type.Members.Remove(constructor);
                         var codeCons = new CodeConstructor();
+                        // Fields are created first, so that no "new" resets a default assigned below.
+                        foreach (var field in foundElements)
+                            codeCons.Statements.Add(new CodeAssignStatement(new CodeVariableReferenceExpression(field.Name), new CodeObjectCreateExpression(field.Type)));
                         foreach (CodeTypeDeclaration className in foundDefaults)
                         {
                             foreach (DictionaryEntry userTag in className.UserData)
                             {
                                 // Substring(8) drops the "default." prefix (8 characters), so the
-                                // key "default.count" becomes an assignment to count. The value is
-                                // emitted as a raw snippet, so it must already be valid source in
-                                // the target language.
-                                codeCons.Statements.Add(new CodeAssignStatement(new CodeVariableReferenceExpression(userTag.Key.ToString().Substring(8)), new CodeSnippetExpression(userTag.Value.ToString())));
+                                // key "default.count" becomes an assignment to the property count,
+                                // named with hyphens removed as the exporter names it. The value is
+                                // the one the exporter wrote in the property's DefaultValueAttribute
+                                // when that takes the value alone; otherwise it is emitted as a raw
+                                // snippet.
+                                var propertyName = userTag.Key.ToString().Substring(8).Replace("-", "");
+                                var defaultValue = className.Members.OfType<CodeMemberProperty>().Where(property => property.Name == propertyName).SelectMany(property => property.CustomAttributes.Cast<CodeAttributeDeclaration>()).Where(attribute => attribute.Name == typeof(System.ComponentModel.DefaultValueAttribute).FullName && attribute.Arguments.Count == 1).Select(attribute => attribute.Arguments[0].Value).FirstOrDefault();
+                                codeCons.Statements.Add(new CodeAssignStatement(new CodeVariableReferenceExpression(propertyName), defaultValue ?? new CodeSnippetExpression(userTag.Value.ToString())));
                             }
                         }
-                        foreach (var field in foundElements)
-                            codeCons.Statements.Add(new CodeAssignStatement(new CodeVariableReferenceExpression(field.Name), new CodeObjectCreateExpression(field.Type)));
                         codeCons.Attributes = MemberAttributes.Public;
                         type.Members.Add(codeCons);
                     }
@@ -405,7 +407,7 @@ namespace XMLtoClass
             System.Reflection.Assembly assem = System.Reflection.Assembly.LoadFile(codeFilePath);
             XmlSchema originalSchema = XmlSchema.Read(new System.IO.StreamReader(xmlSchemaPath), null);
             List<string> elementNames = new List<string>();
-            foreach (object element in originalSchema.Elements)
+            foreach (object element in originalSchema.Elements.Values)
             {
                 elementNames.AddRange(getElements(element));
             }
@@ -419,8 +421,8 @@ namespace XMLtoClass
 
         /// <summary>
         /// Collects the names of the element and of all its nested child elements, recursing into
-        /// choice or sequence particles. Items in a choice or a sequence are listed before their
-        /// own descendants. Particles of any other kind make the cast to XmlSchemaSequence throw.
+        /// choice, sequence or all particles. Items in a group are listed before their own
+        /// descendants. A group reference makes the cast to XmlSchemaGroupBase throw.
         /// </summary>
         public static List<string> getElements(object value)
         {
@@ -446,21 +448,21 @@ namespace XMLtoClass
                             foreach (XmlSchemaObject item in ((XmlSchemaChoice)complex.Particle).Items)
                             {
                                 particle = item;
-                                elementNames.AddRange(getElements(particle));
+                                elementNames.AddRange(getElements(particle).Skip(1));
                             }
                         }
                         else
                         {
-                            foreach (XmlSchemaObject item in ((XmlSchemaSequence)complex.Particle).Items)
+                            foreach (XmlSchemaObject item in ((XmlSchemaGroupBase)complex.Particle).Items)
                             {
                                 particle = item;
                                 if (particle is XmlSchemaElement)
                                     elementNames.Add(((XmlSchemaElement)particle).Name);
                             }
-                            foreach (XmlSchemaObject item in ((XmlSchemaSequence)complex.Particle).Items)
+                            foreach (XmlSchemaObject item in ((XmlSchemaGroupBase)complex.Particle).Items)
                             {
                                 particle = item;
-                                elementNames.AddRange(getElements(particle));
+                                elementNames.AddRange(getElements(particle).Skip(1));
                             }
                         }
                     }
@@ -493,10 +495,8 @@ namespace XMLtoClass
 
                 //get file to create and full file path
                 System.IO.FileInfo codeFile = new System.IO.FileInfo(filePath + @"\" + fileName);
-                // The extension is changed through string Replace, which also replaces any other
-                // place that text appears in the path.
-                string desireFile = codeFile.FullName.Replace(
-                                                        codeFile.Extension,
+                string desireFile = Path.ChangeExtension(
+                                                        codeFile.FullName,
                                                         "." + provider.FileExtension);
                 using (System.IO.StreamWriter stream = new System.IO.StreamWriter(desireFile))
                 {

@@ -51,11 +51,17 @@ namespace XMLtoClass.Tests
             var folder = NewFolder();
             Assert.Equal(1, Program.Main(new[] { "library.xsd", "Biz", "JS", folder }));
             Assert.Empty(Directory.GetFiles(folder));
-            // JS stays on, but CS has a provider and decides.
-            Assert.Equal(0, Program.Main(new[] { "library.xsd", "Biz", "CS", folder }));
+            // JS stays on, but CS has a provider and decides; another reader may hold the schema open.
+            using (new FileStream("library.xsd", FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(0, Program.Main(new[] { "library.xsd", "Biz", "CS", folder }));
             var code = File.ReadAllText(Path.Combine(folder, "library.cs"));
             Assert.Contains("public partial class Library", code);
             Assert.Contains("public partial class Book", code);
+            // A schema file name without an extension gets the language's.
+            var plain = NewFolder();
+            File.Copy("library.xsd", Path.Combine(plain, "library"));
+            Assert.Equal(0, Program.Main(new[] { Path.Combine(plain, "library"), "Biz", "CS", plain }));
+            Assert.True(File.Exists(Path.Combine(plain, "library.cs")));
         }
 
         [Fact]
@@ -63,7 +69,7 @@ namespace XMLtoClass.Tests
         {
             var code = Generate("VB");
             Assert.Contains("Private authorField As List(Of String)", code);
-            Assert.Matches(@"Public Sub New\(\)\s+MyBase.New\s+pages = 100\s+authorField = New List\(Of String\)\(\)\s+End Sub", code);
+            Assert.Matches(@"Public Sub New\(\)\s+MyBase.New\s+authorField = New List\(Of String\)\(\)\s+coverField = New Cover\(\)\s+pages = 100\s+shelfmark = ""A 1""\s+cover = Cover.soft\s+End Sub", code);
             Assert.Contains("'''<summary>A book with its authors.</summary>", code);
             Assert.Contains("'''<summary>Number of pages.</summary>", code);
             Assert.Contains("'''<summary>A library with its shelves.</summary>", code);
@@ -83,9 +89,9 @@ namespace XMLtoClass.Tests
         [Fact]
         public void ChooseElementExportsTheChosenNameAndWhatItUses()
         {
-            Assert.Equal(new[] { "Book" }, ChosenTypes("Book"));
+            Assert.Equal(new[] { "Book", "Cover" }, ChosenTypes("Book"));
             Assert.Equal(new[] { "Section" }, ChosenTypes("Section"));
-            Assert.Equal(new[] { "Library", "Book", "ItemChoiceType", "LibrarySection" }, ChosenTypes("Library"));
+            Assert.Equal(new[] { "Library", "Book", "Cover", "ItemChoiceType", "LibraryAddress", "LibrarySection" }, ChosenTypes("Library"));
             Assert.Empty(ChosenTypes("Nowhere"));
         }
 
@@ -95,7 +101,7 @@ namespace XMLtoClass.Tests
             var schemas = new XmlSchemaSet();
             schemas.Add(null, "library.xsd");
             schemas.Compile();
-            Assert.Equal(new[] { "Library", "Shelf", "Section", "Shelf", "Book", "Book", "Author", "Author", "Section", "Room", "Floor", "Room", "Floor" },
+            Assert.Equal(new[] { "Library", "Shelf", "Address", "Section", "Book", "Author", "Street", "Room", "Floor" },
                 codeProcessor.getElements(schemas.GlobalElements[new XmlQualifiedName("Library")]));
         }
     }
