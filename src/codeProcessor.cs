@@ -76,7 +76,7 @@ namespace XMLtoClass
                         if (complex.Particle is XmlSchemaGroupBase)
                             foreach (var item in ((XmlSchemaGroupBase)complex.Particle).Items.OfType<XmlSchemaElement>())
                             {
-                                if (((XmlSchemaElement)item).QualifiedName.Name == elementName)
+                                if (item.QualifiedName.Name == elementName)
                                 {
                                     // The child element is wrapped in its own schema and added to
                                     // the set, so the importer can resolve it as a top-level
@@ -84,9 +84,9 @@ namespace XMLtoClass
                                     // carry minOccurs or maxOccurs.
                                     item.MinOccursString = item.MaxOccursString = null;
                                     XmlSchema tempSchema = new XmlSchema();
-                                    tempSchema.Items.Add((XmlSchemaElement)item);
+                                    tempSchema.Items.Add(item);
                                     schemas.Add(tempSchema);
-                                    XmlTypeMapping xmlMapping = schemaImporter.ImportTypeMapping(((XmlSchemaElement)item).QualifiedName);
+                                    XmlTypeMapping xmlMapping = schemaImporter.ImportTypeMapping(item.QualifiedName);
                                     codeExporter.ExportTypeMapping(xmlMapping);
                                 }
                             }
@@ -115,13 +115,13 @@ namespace XMLtoClass
                         if (complex.Particle is XmlSchemaGroupBase)
                             foreach (var item in ((XmlSchemaGroupBase)complex.Particle).Items.OfType<XmlSchemaElement>())
                             {
-                                if (((XmlSchemaElement)item).QualifiedName.Name == elementName)
+                                if (item.QualifiedName.Name == elementName)
                                 {
                                     item.MinOccursString = item.MaxOccursString = null;
                                     XmlSchema tempSchema = new XmlSchema();
-                                    tempSchema.Items.Add((XmlSchemaElement)item);
+                                    tempSchema.Items.Add(item);
                                     schemas.Add(tempSchema);
-                                    XmlTypeMapping xmlMapping = schemaImporter.ImportTypeMapping(((XmlSchemaElement)item).QualifiedName);
+                                    XmlTypeMapping xmlMapping = schemaImporter.ImportTypeMapping(item.QualifiedName);
                                     codeExporter.ExportTypeMapping(xmlMapping);
                                 }
                             }
@@ -135,7 +135,7 @@ namespace XMLtoClass
             }
             foreach (XmlSchemaType sType in schema.SchemaTypes.Values)
             {
-                var codeType = getcodeType(ref codeNamespace, ((XmlSchemaType)sType).Name);
+                var codeType = getcodeType(ref codeNamespace, sType.Name);
                 if (codeType != null)
                 {
                     if (sType is XmlSchemaComplexType)
@@ -143,7 +143,7 @@ namespace XMLtoClass
                         // Only attributes that declare a default are stored, under keys such as
                         // "default.name". The constructor built later turns these keys into
                         // assignments.
-                        var attributes = ((XmlSchemaComplexType)sType).Attributes.Cast<XmlSchemaAttribute>().Cast<XmlSchemaAttribute>().Where(att => att.DefaultValue != null);
+                        var attributes = ((XmlSchemaComplexType)sType).Attributes.Cast<XmlSchemaAttribute>().Where(att => att.DefaultValue != null);
                         if (attributes.Count() > 0)
                             foreach (var att in attributes)
                                 codeType.UserData.Add(string.Format("default.{0}", att.Name), att.DefaultValue);
@@ -217,7 +217,7 @@ namespace XMLtoClass
             }
             foreach (XmlSchemaElement element in schema.Elements.Values)
             {
-                var codeType = getcodeType(ref codeNamespace, ((XmlSchemaElement)element).Name);
+                var codeType = getcodeType(ref codeNamespace, element.Name);
                 if (codeType != null)
                 {
                     if (element.Annotation != null)
@@ -279,7 +279,7 @@ namespace XMLtoClass
                     // Types that carry "default.*" entries in UserData get a constructor even when
                     // they have no reference-type fields, so that the attribute defaults are
                     // assigned.
-                    var columnTags = ((IEnumerable)type.UserData).Cast<DictionaryEntry>().Cast<DictionaryEntry>().Where(userTag => userTag.Key.ToString().StartsWith("default."));
+                    var columnTags = ((IEnumerable)type.UserData).Cast<DictionaryEntry>().Where(userTag => userTag.Key.ToString().StartsWith("default."));
                     if (columnTags.Count() > 0)
                     {
                         foundElement = true;
