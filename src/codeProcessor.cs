@@ -200,16 +200,16 @@ namespace XMLtoClass
                             // Property names are matched with hyphens removed, which mirrors how
                             // the exporter names them. Only the first match receives the
                             // documentation text.
-                            var times = ((CodeTypeDeclaration)codeType).Members.OfType<CodeMemberProperty>().Where(property => property.Name == attribute.Name.Replace("-", ""));
-                            if (times.Count() > 0)
+                            var properties = ((CodeTypeDeclaration)codeType).Members.OfType<CodeMemberProperty>().Where(property => property.Name == attribute.Name.Replace("-", ""));
+                            if (properties.Count() > 0)
                             {
-                                times.First().Comments.Clear();
+                                properties.First().Comments.Clear();
                                 var comment = new CodeComment();
                                 comment.DocComment = true;
                                 // Only the first documentation item and its first markup node are
                                 // used.
                                 comment.Text = new StringBuilder().AppendFormat("<summary>{0}</summary>", attribute.Annotation.Items.OfType<XmlSchemaDocumentation>().First().Markup[0].InnerText.Trim(" \r\n".ToCharArray())).ToString();
-                                times.First().Comments.Add(new CodeCommentStatement(comment));
+                                properties.First().Comments.Add(new CodeCommentStatement(comment));
                             }
                         }
                     }
